@@ -21,7 +21,7 @@ namespace IRPack
                     object? raw_value = p.GetValue(obj);
                     Span<byte> value_bytes = null;
 
-                    if (tempType == typeof(byte) || tempType == typeof(sbyte)) { value_bytes = new byte[] { (byte)raw_value }; }
+                    if (tempType == typeof(byte) || tempType == typeof(sbyte)) { value_bytes = new byte[] { raw_value is sbyte sb ? (byte)sb : (byte)raw_value }; }
                     else if (p.PropertyType.IsEnum) { value_bytes = new byte[] { (byte)(int)raw_value }; }
                     else if (tempType == typeof(bool)) { value_bytes = BitConverter.GetBytes((bool)raw_value); }
                     else if (tempType == typeof(char)) { value_bytes = BitConverter.GetBytes((char)raw_value); }
@@ -122,7 +122,7 @@ namespace IRPack
                     var tempType = p.PropertyType;
                     if (tempType == typeof(byte) || tempType == typeof(sbyte))
                     {
-                        p.SetValue(r, arr[index]);
+                        p.SetValue(r, tempType == typeof(sbyte) ? (sbyte)arr[index] : arr[index]);
                         index += 1;
                     }
                     else if (p.PropertyType.IsEnum)
@@ -240,8 +240,8 @@ namespace IRPack
                                     if (flag != 0)
                                     {
                                         var obj2 = Activator.CreateInstance(p.PropertyType.GetElementType());
-                                        tmp_arr.SetValue(obj2, i);
                                         DeserializeInit(obj2, arr, ref index);
+                                        tmp_arr.SetValue(obj2, i);
                                     }
                                 }
                             }
@@ -276,9 +276,9 @@ namespace IRPack
         public static T Deserialize<T>(ReadOnlySpan<byte> arr) where T : new()
         {
             int index = 0;
-            var r = new T();
+            object r = new T();
             DeserializeInit(r, arr, ref index);
-            return r;
+            return (T)r;
         }
 
         private static void GetSize(object obj, ref int sum)
@@ -376,8 +376,8 @@ namespace IRPack
                 Span<byte> item_span = item;
                 BitConverter.GetBytes(item_span.Length).CopyTo(data_span.Slice(index));
                 index += 4;
-                if (encrypt) { Reverse_v2(item_span); }
                 item_span.CopyTo(data_span.Slice(index));
+                if (encrypt) { Reverse_v2(data_span.Slice(index, item_span.Length)); }
                 index += item_span.Length;
             }
 
