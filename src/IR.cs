@@ -22,7 +22,7 @@ namespace IRPack
                     Span<byte> value_bytes = null;
 
                     if (tempType == typeof(byte) || tempType == typeof(sbyte)) { value_bytes = new byte[] { raw_value is sbyte sb ? (byte)sb : (byte)raw_value }; }
-                    else if (p.PropertyType.IsEnum) { value_bytes = new byte[] { (byte)(int)raw_value }; }
+                    else if (p.PropertyType.IsEnum) { value_bytes = new byte[] { Convert.ToByte(raw_value) }; }
                     else if (tempType == typeof(bool)) { value_bytes = BitConverter.GetBytes((bool)raw_value); }
                     else if (tempType == typeof(char)) { value_bytes = BitConverter.GetBytes((char)raw_value); }
                     else if (tempType == typeof(short)) { value_bytes = BitConverter.GetBytes((short)raw_value); }
@@ -127,7 +127,7 @@ namespace IRPack
                     }
                     else if (p.PropertyType.IsEnum)
                     {
-                        p.SetValue(r, arr[index]);
+                        p.SetValue(r, Enum.ToObject(tempType, arr[index]));
                         index += 1;
                     }
                     else if (tempType == typeof(bool))

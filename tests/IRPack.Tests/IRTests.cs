@@ -5,12 +5,14 @@ using IRPack;
 using Xunit;
 
 public enum Kind { None, Some }
+public enum Shade : sbyte { Dark = 1, Light = 100 }
 public struct Pt { public int X { get; set; } public int Y { get; set; } }
 public class Leaf { public string Name { get; set; } }
 public class Item
 {
     public sbyte Delta { get; set; }
     public Kind Kind { get; set; }
+    public Shade Shade { get; set; }
     public string Text { get; set; }
     public int[] Numbers { get; set; }
     public Pt[] Path { get; set; }
@@ -33,6 +35,7 @@ public class IRTests
     {
         var bytes = IR.Serialize(new Small { A = 0x0102, B = "hi", C = new Leaf(), D = 5 });
         Assert.Equal(new byte[] { 2, 1, 2, 0, 0, 0, (byte)'h', (byte)'i', 1, 0, 0, 0, 0 }, bytes);
+        Assert.Throws<OverflowException>(() => IR.Serialize(new Item { Kind = (Kind)300 }));
     }
 
     [Fact]
@@ -40,13 +43,14 @@ public class IRTests
     {
         var item = new Item
         {
-            Delta = -7, Kind = Kind.Some, Text = "héllo", Numbers = new[] { 1, -2 },
+            Delta = -7, Kind = Kind.Some, Shade = Shade.Light, Text = "héllo", Numbers = new[] { 1, -2 },
             Path = new[] { new Pt { X = 1, Y = 2 }, new Pt { X = 30, Y = 40 } },
             Leaves = new[] { new Leaf { Name = "a" }, null }, Skipped = 9,
         };
         var back = IR.Deserialize<Item>(IR.Serialize(item));
         Assert.Equal((sbyte)-7, back.Delta);
         Assert.Equal(Kind.Some, back.Kind);
+        Assert.Equal(Shade.Light, back.Shade);
         Assert.Equal("héllo", back.Text);
         Assert.Equal(new[] { 1, -2 }, back.Numbers);
         Assert.Equal(item.Path, back.Path);
@@ -62,7 +66,7 @@ public class IRTests
     [Fact]
     public void DeserializeThrowsOnArrayLengthPastTheEnd()
     {
-        var bytes = new byte[] { 0, 0, 0, 0, 0, 0, 100, 0, 0, 0, 1 };
+        var bytes = new byte[] { 0, 0, 0, 0, 0, 0, 0, 100, 0, 0, 0, 1 };
         Assert.Throws<ArgumentOutOfRangeException>(() => IR.Deserialize<Item>(bytes));
     }
 
