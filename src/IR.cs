@@ -172,8 +172,7 @@ namespace IRPack
                     }
                     else if (tempType == typeof(decimal))
                     {
-                        decimal d = new decimal(MemoryMarshal.Cast<byte, int>(arr.Slice(index, 16)));
-                        p.SetValue(r, d);
+                        p.SetValue(r, new decimal(MemoryMarshal.Cast<byte, int>(arr.Slice(index, 16))));
                         index += 16;
                     }
                     else if (tempType == typeof(float))
